@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Net.Sockets;
 using System.Threading;
 using System.Text;
-using CommStudio.Serial;
 using InTheHand.Net.Sockets;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net;

@@ -306,17 +306,17 @@ namespace CommunicationsFrameWork
 
             SerialOptions options = new SerialOptions();
 
-            options.PortName            = this.Settings.PortOptions.PortName;
-            options.BaudRate            = this.Settings.PortOptions.BaudRate;
-            options.Parity              = this.Settings.PortOptions.Parity;
-            options.DataBits            = this.Settings.PortOptions.DataBits;
-            options.StopBits            = this.Settings.PortOptions.StopBits;
-            options.EnableDtr           = this.Settings.PortOptions.EnableDtr;
-            options.EnableRts           = this.Settings.PortOptions.EnableRts;
-            options.FlowControlDsrDtr   = this.Settings.PortOptions.FlowControlDsrDtr;
-            options.FlowControlCtsRts   = this.Settings.PortOptions.FlowControlCtsRts;
-            options.FlowControlXonXoff  = this.Settings.PortOptions.FlowControlXonXoff;
-            options.FlowControlRs485    = this.Settings.PortOptions.FlowControlRs485;
+            options.PortName            = Settings.PortOptions.PortName;
+            options.BaudRate            = Settings.PortOptions.BaudRate;
+            options.Parity              = Settings.PortOptions.Parity;
+            options.DataBits            = Settings.PortOptions.DataBits;
+            options.StopBits            = Settings.PortOptions.StopBits;
+            options.EnableDtr           = Settings.PortOptions.EnableDtr;
+            options.EnableRts           = Settings.PortOptions.EnableRts;
+            options.FlowControlDsrDtr   = Settings.PortOptions.FlowControlDsrDtr;
+            options.FlowControlCtsRts   = Settings.PortOptions.FlowControlCtsRts;
+            options.FlowControlXonXoff  = Settings.PortOptions.FlowControlXonXoff;
+            options.FlowControlRs485    = Settings.PortOptions.FlowControlRs485;
 
             // SetOptions applies only to a SerialConnection, which is what the constructor
             // installs.
