@@ -129,6 +129,7 @@ namespace MSPBSL {
                 ssp.ComDone();
                 bslComm = null;
                 ssp = null;
+                connected = false;
                 return retVal;
             }
 
@@ -266,7 +267,7 @@ namespace MSPBSL {
             ushort lengthShort;
             long length = readLength;
 
-            byte[] localBuffer = new byte[MAX_DATA];
+            byte[] localBuffer = new byte[MAX_DATA + 2];
 
             if(progress != null)
                 progress(0, readLength);
@@ -298,7 +299,7 @@ namespace MSPBSL {
                     break;
                 }
 
-                Array.Copy(localBuffer, 0, buffer, offset, lengthShort);
+                Array.Copy(localBuffer, memoryLow % 2, buffer, offset, lengthShort);
 
                 length -= lengthShort;
                 readAddr += lengthShort;
@@ -337,7 +338,7 @@ namespace MSPBSL {
             ushort lengthShort;
             long length = verifyLength;
 
-            byte[] localBuffer = new byte[MAX_DATA];
+            byte[] localBuffer = new byte[MAX_DATA + 2];
 
             if(progress != null)
                 progress(0, verifyLength);
@@ -367,7 +368,7 @@ namespace MSPBSL {
 
                 // verify it
                 for(int i = 0; i < lengthShort; i++) {
-                    if(localBuffer[i] != expected[offset + i]) {
+                    if(localBuffer[i + memoryLow % 2] != expected[offset + i]) {
                         retVal = Error.VERIFY_FAILED;
                         break;
                     }
@@ -410,7 +411,7 @@ namespace MSPBSL {
             ushort lengthShort;
             long length = checkLength;
 
-            byte[] localBuffer = new byte[MAX_DATA];
+            byte[] localBuffer = new byte[MAX_DATA + 2];
 
             if(progress != null)
                 progress(0, checkLength);
@@ -440,7 +441,7 @@ namespace MSPBSL {
 
                 // check it
                 for(int i = 0; i < lengthShort; i++) {
-                    if(localBuffer[i] != 0xFF) {
+                    if(localBuffer[i + memoryLow % 2] != 0xFF) {
                         retVal = Error.ERASE_CHECK_FAILED;
                         break;
                     }
@@ -521,7 +522,7 @@ namespace MSPBSL {
             ushort lengthShort;
             long length = writeLength;
 
-            byte[] buff = new byte[MAX_DATA], buff2 = new byte[MAX_DATA];
+            byte[] buff = new byte[MAX_DATA + 2], buff2 = new byte[MAX_DATA + 2];
 
             if(progress != null)
                 progress(0, length);
@@ -561,7 +562,7 @@ namespace MSPBSL {
                     }
 
                     for(int i = 0; i < lengthShort; i++) {
-                        if(buff2[i] != buff[i]) {
+                        if(buff2[i + memoryLow % 2] != buff[i + memoryLow % 2]) {
                             retVal = Error.VERIFY_FAILED;
                             break;
                         }

@@ -100,6 +100,7 @@ namespace MSPBSL {
 
                     writer.WriteLine();
                 }
+                writer.WriteLine("q");
 
                 return true;
             } catch(Exception) {

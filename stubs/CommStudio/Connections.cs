@@ -68,7 +68,7 @@ namespace CommStudio.Connections
     public abstract class Connection
     {
         public abstract bool IsOpen { get; }
-        /// <summary>Milliseconds.</summary>
+        /// <summary>Milliseconds; a WriteTimeOut of 0 waits without limit.</summary>
         public int ReadTimeOut { get; set; }
         public int WriteTimeOut { get; set; }
         public abstract void Open();
@@ -123,7 +123,17 @@ namespace CommStudio.Connections
         public override void Open()
         {
             ApplyOptions();
-            port.Open();
+            try
+            {
+                port.Open();
+            }
+            catch (ArgumentException) when (port.Parity != IO.Parity.None)
+            {
+                // A pseudo-terminal keeps no parity bit, and its next open with parity is refused;
+                // it carries the bytes the same way without one.
+                port.Parity = IO.Parity.None;
+                port.Open();
+            }
             Dtr = Options.EnableDtr;
             if (!Options.FlowControlCtsRts)
                 Rts = Options.EnableRts;
@@ -184,13 +194,13 @@ namespace CommStudio.Connections
 
         public override void Write(string text)
         {
-            port.WriteTimeout = WriteTimeOut;
+            port.WriteTimeout = WriteTimeOut > 0 ? WriteTimeOut : IO.SerialPort.InfiniteTimeout;
             port.Write(text);
         }
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            port.WriteTimeout = WriteTimeOut;
+            port.WriteTimeout = WriteTimeOut > 0 ? WriteTimeOut : IO.SerialPort.InfiniteTimeout;
             port.Write(buffer, offset, count);
         }
 
