@@ -4,6 +4,7 @@ using CommStudio.Connections;
 using CommunicationsFrameWork;
 using Xunit;
 
+[Collection("Settings")]
 public class SettingsTests
 {
     [Fact]
