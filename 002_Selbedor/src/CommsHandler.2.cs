@@ -1,7 +1,6 @@
 using System.Net.Sockets;
 using System.IO.Ports;
-using CommonSerial;
-using CommunicationsFramework;
+using CommunicationsFrameWork;
 using Selbedor.Properties;
 
 namespace Selbedor
@@ -13,6 +12,7 @@ namespace Selbedor
 	public enum ErrorCode {
 		// general
 		NONE,
+		SUCCESS = NONE,
 		UNKNOWN_PACKET_TYPE,
 		UNKNOWN_VERSION,
 		BAD_CRC,

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Threading;
 using System.Windows;
 using System.Text.RegularExpressions;
-using CanLibrary;
 
 using CommunicationsFrameWork;
 using MSPBSL;
@@ -342,7 +341,7 @@ namespace Selbedor
 					return ErrorCode.NONE;
 				}
 
-				if (commsFramework.ReceiveData(ref bt))
+				if (commsFramework.ReceiveData(out bt))
 				{
 					// DLE STX always restarts the frame, even partway through one, and discards
 					// the bytes gathered so far.
@@ -511,7 +510,7 @@ namespace Selbedor
 			while (System.DateTime.Now < end)
 			{
 				//rx will stay true so long as it receives bytes even for 4 seconds.
-				if (!commsFramework.ReceiveData(ref rxByte) && !firstCheck)
+				if (!commsFramework.ReceiveData(out rxByte) && !firstCheck)
 				{
 					break;
 				}

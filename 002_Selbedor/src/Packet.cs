@@ -1,8 +1,7 @@
 using System.Xml.Serialization;
 using System.Windows;
 using System.Windows.Controls;
-using CommonSerial;
-using CommunicationsFramework;
+using CommunicationsFrameWork;
 using Selbedor.Properties;
 
 namespace Selbedor {
