@@ -394,16 +394,14 @@ namespace Selbedor
 							return ErrorCode.BAD_DATA;
 						}
 					}
-					else
+					// Inside or outside a frame, a DLE DLE pair is stuffing. The second DLE is
+					// masked so it cannot combine with a following STX or ETX into a false start
+					// or end.
+					if (bt == DLE && lastByte == DLE)
 					{
-						// Outside a frame, a DLE DLE pair is stuffing. The second DLE is masked so
-						// it cannot combine with a following STX into a false start.
-						if (bt == DLE && lastByte == DLE)
-						{
-							//byte stuffing
-							//the next byte should not be treated as DLE
-							bt = byte.MaxValue;
-						}
+						//byte stuffing
+						//the next byte should not be treated as DLE
+						bt = byte.MaxValue;
 					}
 					lastByte = bt;
 				}
