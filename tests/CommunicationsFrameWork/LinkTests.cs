@@ -211,28 +211,26 @@ public class LinkTests
         }
     }
 
+    /// <summary>The error of a serial SendCommandGetReply against a peer that answers so.</summary>
+    private static ErrorType SerialReplyError(Func<string, string> answer)
+    {
+        using (SerialPair pair = Peer(answer))
+        {
+            SerialCommunicationsFramework link = Connected<SerialCommunicationsFramework>(pair.A);
+            string reply;
+            string[] param;
+            Assert.False(link.SendCommandGetReply("GET x\r", out reply, out param));
+            ErrorType error = link.ErrorCode;
+            link.Dispose();
+            return error;
+        }
+    }
+
     [Fact]
     public void BadRepliesGiveTheirErrorCodes()
     {
-        string badCrc = "#GET x:1\t@0000\r>";
-        using (SerialPair pair = Peer(line => line.Length == 0 ? ">" : badCrc))
-        {
-            SerialCommunicationsFramework link = Connected<SerialCommunicationsFramework>(pair.A);
-            string reply;
-            string[] param;
-            Assert.False(link.SendCommandGetReply("GET x\r", out reply, out param));
-            Assert.Equal(ErrorType.ERROR_RECEIVE_DATA_CHECKSUM_ERROR, link.ErrorCode);
-            link.Dispose();
-        }
-        using (SerialPair pair = Peer(line => Devices.Controller.Frame("PUT x") + ">"))
-        {
-            SerialCommunicationsFramework link = Connected<SerialCommunicationsFramework>(pair.A);
-            string reply;
-            string[] param;
-            Assert.False(link.SendCommandGetReply("GET x\r", out reply, out param));
-            Assert.Equal(ErrorType.ERROR_RECEIVE_DATA_INVALID, link.ErrorCode);
-            link.Dispose();
-        }
+        Assert.Equal(ErrorType.ERROR_RECEIVE_DATA_CHECKSUM_ERROR, SerialReplyError(line => "#GET x:1\t@0000\r>"));
+        Assert.Equal(ErrorType.ERROR_RECEIVE_DATA_INVALID, SerialReplyError(line => Devices.Controller.Frame("PUT x") + ">"));
     }
 
     [Fact]
@@ -257,15 +255,9 @@ public class LinkTests
     [Fact]
     public void NoReplyGivesTheLinksTimeout()
     {
+        Assert.Equal(ErrorType.ERROR_RECEIVE_DATA_TIMEOUT, SerialReplyError(line => ""));
         string reply;
         string[] param;
-        using (SerialPair pair = Peer(line => ""))
-        {
-            SerialCommunicationsFramework link = Connected<SerialCommunicationsFramework>(pair.A);
-            Assert.False(link.SendCommandGetReply("GET x\r", out reply, out param));
-            Assert.Equal(ErrorType.ERROR_RECEIVE_DATA_TIMEOUT, link.ErrorCode);
-            link.Dispose();
-        }
         TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
         try
