@@ -13,8 +13,6 @@ using InTheHand.Net.Bluetooth;
 using Xunit;
 using Parity = CommStudio.Connections.Parity;
 
-/// <summary>Settings are static: the tests that set them run one at a time.</summary>
-[Collection("Settings")]
 public class LinkTests
 {
     private const string BT_ADDRESS = "00:11:22:33:44:55";

@@ -4,7 +4,6 @@ using CommStudio.Connections;
 using CommunicationsFrameWork;
 using Xunit;
 
-[Collection("Settings")]
 public class SettingsTests
 {
     [Fact]

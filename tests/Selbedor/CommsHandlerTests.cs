@@ -47,7 +47,6 @@ public class Recorder : CommsCallback
     }
 }
 
-[Collection("Settings")]
 public class CommsHandlerTests
 {
     private static ChargerDevice Device()
