@@ -33,16 +33,23 @@ public class Recorder : CommsCallback
     public readonly List<Tuple<Packet, ErrorCode>> Received = new List<Tuple<Packet, ErrorCode>>();
     public int ReceiveProgress;
     public ErrorCode Result;
+    private CommsHandler handler;
 
     public void PacketSent(CommsHandler handler, ErrorCode errorCode) { Sent.Add(errorCode); }
     public void PacketReceived(CommsHandler handler, Packet packet, ErrorCode errorCode) { Received.Add(Tuple.Create(packet, errorCode)); }
     public void SendProgress(CommsHandler handler, int value) { }
     void CommsCallback.ReceiveProgress(CommsHandler handler, int value) { ReceiveProgress = value; }
-    public void Complete(CommsHandler handler, ErrorCode errorCode) { Result = errorCode; done.Set(); }
+    public void Complete(CommsHandler handler, ErrorCode errorCode) { Result = errorCode; this.handler = handler; done.Set(); }
 
+    /// <summary>
+    /// Waits for Complete, then for the handler to be free: the worker posts Complete before it
+    /// clears its thread, so a next operation started at once could be refused.
+    /// </summary>
     public ErrorCode Wait()
     {
         Assert.True(done.Wait(60000), "no Complete");
+        while (handler.IsBusy)
+            Thread.Sleep(10);
         return Result;
     }
 }
@@ -155,8 +162,6 @@ public class CommsHandlerTests
                 Command answer = (Command)recorder.Received.Single().Item1;
                 Assert.Equal(CommandCode.ENABLE_OUTPUT, answer.commandCode);
                 Assert.Equal(arg, answer.arg);
-                while (session.Handler.IsBusy)
-                    Thread.Sleep(10);
             }
         }
     }
@@ -226,8 +231,6 @@ public class CommsHandlerTests
                 Assert.True(session.Handler.SendPackets(new Packet[] { new MiscState(), new UserConfig() }, recorder));
                 Assert.Equal(c.Item2, recorder.Wait());
                 Assert.Equal(c.Item2, recorder.Received.Single().Item2);
-                while (session.Handler.IsBusy)
-                    Thread.Sleep(10);
             }
         }
     }
