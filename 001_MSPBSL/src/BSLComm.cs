@@ -37,8 +37,8 @@ namespace MSPBSL {
                 inverted = true;
             }
 
-            ssp.SetRSTPin(true);
-            ssp.SetTESTPin(true);
+            ssp.SetRSTPin(normal);
+            ssp.SetTESTPin(normal);
             Thread.Sleep(250);
             if( invokeBSL ) {
                 ssp.SetRSTPin(inverted);

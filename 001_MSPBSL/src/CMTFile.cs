@@ -14,8 +14,8 @@ namespace MSPBSL {
         /// <returns>An array of FWRegions or null if the file format was wrong.</returns>
         public override FWRegion[] LoadFile(string filename) {
             // Format: an "@" line with exactly four hex digits starts a section, and the lines
-            // after it hold two-digit hex bytes separated by single spaces. "q" ends the file. Any
-            // format or conversion error returns null.
+            // after it hold two-digit hex bytes separated by single spaces. "q", or the end of the
+            // file, ends it. Any format or conversion error returns null.
             StreamReader reader = null;
             try {
                 List<FWRegion> fwRegion = new List<FWRegion>();
@@ -27,7 +27,7 @@ namespace MSPBSL {
                 // 0000, return null.
                 int currStartAddress = -1;
                 while(true) {
-                    string currLine = reader.ReadLine().Trim();
+                    string currLine = (reader.ReadLine() ?? "q").Trim();
                     // A section with no data lines before the next "@" or "q" produces no region.
                     if(currLine.StartsWith("@")) {
                         // new section

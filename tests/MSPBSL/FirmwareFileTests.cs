@@ -22,6 +22,7 @@ public class FirmwareFileTests
         Assert.Equal(new byte[] { 1, 2, 3, 0x0A, 0xFF }, regions[0].Data);
         Assert.Equal(0xFFE0, regions[1].StartAddr);
         Assert.Equal(new byte[] { 0x10, 0x20 }, regions[1].Data);
+        Assert.Equal(new byte[] { 1, 2 }, Load("@1100\n01 02\n")[0].Data);    // no closing q
     }
 
     [Fact]
@@ -51,7 +52,6 @@ public class FirmwareFileTests
         Assert.Null(Load("@1100\n01  02\nq\n"));            // double space
         Assert.Null(Load("@1100\n0G\nq\n"));                // not hex
         Assert.Null(Load("@1100\nq\n"));                    // no data
-        Assert.Null(Load("@1100\n01 02\n"));                // no closing q
         Assert.Throws<ArgumentException>(() => FirmwareFile.GetInstance(".cmt"));
         Assert.Throws<ArgumentException>(() => FirmwareFile.GetInstance("hex"));
     }
