@@ -356,6 +356,11 @@ namespace Selbedor
 					}
 					else if (receiving)
 					{
+						// A frame longer than the buffer is BAD_DATA, like a late end.
+						if (count == buffer.Length)
+						{
+							return ErrorCode.BAD_DATA;
+						}
 						buffer[count++] = bt;
 						//packet length
 						if (count <= 4)

@@ -51,13 +51,19 @@ namespace Selbedor
 
 			// Allocate temporary buffer and copy data (unmanaged)
 			IntPtr ptr = Marshal.AllocHGlobal(size);
-			Marshal.Copy(data, startIndex, ptr, size);
+			Packet structure;
+			try
+			{
+				Marshal.Copy(data, startIndex, ptr, size);
 
-			// Create managed structure
-			Packet structure = (Packet)Marshal.PtrToStructure(ptr, t);
-
-			// Free temporary buffer
-			Marshal.FreeHGlobal(ptr);
+				// Create managed structure
+				structure = (Packet)Marshal.PtrToStructure(ptr, t);
+			}
+			finally
+			{
+				// Free temporary buffer
+				Marshal.FreeHGlobal(ptr);
+			}
 
 			return structure; // Return deserialized structure
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows.Controls;
 
 namespace Selbedor
@@ -46,7 +47,8 @@ namespace Selbedor
 		protected override object ParseValue(string text)
 		{
 			byte result;
-			if (byte.TryParse(text, out result))
+			// Hex text is read back with its "0x" prefix; other text is decimal.
+			if (useHex && text.StartsWith("0x") ? byte.TryParse(text.Substring(2), NumberStyles.HexNumber, null, out result) : byte.TryParse(text, out result))
 				return result;
 			return null;
 		}
@@ -76,7 +78,8 @@ namespace Selbedor
 		protected override object ParseValue(string text)
 		{
 			ushort result;
-			if (ushort.TryParse(text, out result))
+			// Hex text is read back with its "0x" prefix; other text is decimal.
+			if (useHex && text.StartsWith("0x") ? ushort.TryParse(text.Substring(2), NumberStyles.HexNumber, null, out result) : ushort.TryParse(text, out result))
 				return result;
 			return null;
 		}
@@ -106,7 +109,8 @@ namespace Selbedor
 		protected override object ParseValue(string text)
 		{
 			uint result;
-			if (uint.TryParse(text, out result))
+			// Hex text is read back with its "0x" prefix; other text is decimal.
+			if (useHex && text.StartsWith("0x") ? uint.TryParse(text.Substring(2), NumberStyles.HexNumber, null, out result) : uint.TryParse(text, out result))
 				return result;
 			return null;
 		}

@@ -1283,7 +1283,9 @@ namespace Selbedor
                     }
                     else // ErrorCode was success, but no packet.
                     {
-                        this.editorController.Clear();
+                        // A backup has no editor to clear.
+                        if (this.editorController != null)
+                            this.editorController.Clear();
                     }
                 }
                 else if (errorCode == ErrorCode.ERROR_RESPONSE)

@@ -40,6 +40,8 @@ namespace Selbedor {
 			}
 			this.canBusId = canBusId;
 			this.targetAverageCount = targetAverageCount;
+			this.pvAverageCount = 0;
+			this.outAverageCount = 0;
 			this.dataGrid = dataGrid;
 			this.complete = complete;
 
@@ -63,6 +65,10 @@ namespace Selbedor {
 			// The timer fires on a pool thread, so closing and the callback are marshalled to the
 			// grid's UI thread.
 			dataGrid.Dispatcher.Invoke(new Action(() => {
+				// The run may have completed while this call was queued.
+				if (canUdpClient == null) {
+					return;
+				}
 				timeout.Stop();
 				canUdpClient.close();
 				canUdpClient = null;

@@ -14,7 +14,7 @@ public class ChargerDevice
 {
     private const byte DLE = 0x10, STX = 0x02, ETX = 0x03;
 
-    public enum Fault { None, ChangeEcho, Error, OtherType, BadCrc, OtherVersion }
+    public enum Fault { None, ChangeEcho, Error, OtherType, BadCrc, OtherVersion, LongFrame }
 
     /// <summary>Applied to the next reply only.</summary>
     public volatile Fault NextFault;
@@ -96,7 +96,8 @@ public class ChargerDevice
             type = type == PacketType.SysInfo ? PacketType.Misc : PacketType.SysInfo;
             reply = Stored[type];
         }
-        byte[] answer = Frame(new PacketIdentifier { type = (byte)type, version = (byte)(fault == Fault.OtherVersion ? 2 : 1) }.value, reply, fault == Fault.BadCrc);
+        // LongFrame: a length byte of 255 and more bytes than any frame holds, with no end.
+        byte[] answer = fault == Fault.LongFrame ? new byte[] { DLE, STX, 255 }.Concat(new byte[300]).ToArray() : Frame(new PacketIdentifier { type = (byte)type, version = (byte)(fault == Fault.OtherVersion ? 2 : 1) }.value, reply, fault == Fault.BadCrc);
         stream.Write(answer, 0, answer.Length);
     }
 

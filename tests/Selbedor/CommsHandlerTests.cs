@@ -221,6 +221,7 @@ public class CommsHandlerTests
             Tuple.Create(ChargerDevice.Fault.OtherType, ErrorCode.UNEXPECTED_TYPE),
             Tuple.Create(ChargerDevice.Fault.BadCrc, ErrorCode.BAD_CRC),
             Tuple.Create(ChargerDevice.Fault.OtherVersion, ErrorCode.UNKNOWN_VERSION),
+            Tuple.Create(ChargerDevice.Fault.LongFrame, ErrorCode.BAD_DATA),
         };
         using (var session = new Session())
         {
