@@ -81,7 +81,8 @@ namespace CommunicationsFrameWork
 		}
 
 		/// <summary>
-		/// Always powers the radio off and reports success, even when nothing was connected.
+		/// Always powers the radio off, releases the client so that the next Connect builds a
+		/// fresh one, and reports success, even when nothing was connected.
 		/// </summary>
 		public override bool Disconnect()
 		{
@@ -94,6 +95,7 @@ namespace CommunicationsFrameWork
 			}
 
 			DisableBluetooth();
+			DisposeBluetooth();
 
 			ErrorCode = ErrorType.OK;
 			ErrorMessage = "";
@@ -211,8 +213,9 @@ namespace CommunicationsFrameWork
 		{
 			bool bOK = false;
 
+			// After Disconnect the radio is off and there is no client.
 			if (_btClient == null)
-				InitBluetoothClient();
+				EnableBluetooth();
 
 			// The address is always re-read from Settings, which overwrites Address. Setting the
 			// property alone does not choose the device.
@@ -276,8 +279,9 @@ namespace CommunicationsFrameWork
 		}
 
 		/// <summary>
-		/// Drops pending bytes one at a time until a 200 ms read times out, so stale bytes are not
-		/// taken as the next echo. When nothing is pending this costs about 200 ms.
+		/// Drops pending bytes one at a time until a 200 ms read times out or reads nothing, so
+		/// stale bytes are not taken as the next echo. When nothing is pending this costs about
+		/// 200 ms.
 		/// </summary>
 		private void FlushBuffer()
 		{
@@ -289,7 +293,9 @@ namespace CommunicationsFrameWork
 				try
 				{
 					_btClient.Client.ReceiveTimeout = 200;
-					_btClient.Client.Receive(b, 0, 1, SocketFlags.None);
+					// An empty read means the peer has closed the link, so nothing is pending.
+					if (_btClient.Client.Receive(b, 0, 1, SocketFlags.None) == 0)
+						break;
 				}
 				catch (System.Net.Sockets.SocketException)
 				{
@@ -392,7 +398,7 @@ namespace CommunicationsFrameWork
 				bOK = ReceiveLine(out reply);
 				if (!bOK)
 				{
-					if (ErrorCode == ErrorType.ERROR_RECEIVE_DATA_TIMEOUT)
+					if (ErrorCode == ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT)
 					{
 						if (reply.Length == 0)
 						{
@@ -599,6 +605,12 @@ namespace CommunicationsFrameWork
 					if (b[0] == 13)
 						break;
 				}
+				else if (DateTime.Now > endTime)
+				{
+					// A link closed by the peer gives empty reads, not a timeout exception.
+					ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT;
+					return false;
+				}
 			} while (true);
 
 			// The carriage return and any other control characters are removed from the result.
@@ -680,6 +692,12 @@ namespace CommunicationsFrameWork
 					if (datastr != "" || databyte > 0x7F)
 						break;
 				}
+				else if (DateTime.Now > endTime)
+				{
+					// A link closed by the peer gives empty reads, not a timeout exception.
+					ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT;
+					return false;
+				}
 
 				System.Threading.Thread.Sleep(10);
 			} while (true);
@@ -755,6 +773,12 @@ namespace CommunicationsFrameWork
 
 					if (b[0] == 0x3E)
 						break;
+				}
+				else if (DateTime.Now > endTime)
+				{
+					// A link closed by the peer gives empty reads, not a timeout exception.
+					ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT;
+					return false;
 				}
 			} while (true);
 
@@ -923,24 +947,32 @@ namespace CommunicationsFrameWork
 
 				int i = 0;
 
-				// Unused slots hold a bare carriage return.
+				// The first 512 slots are reset to a bare carriage return.
 				for (int j = 0; j < 512; j++)
 					_textToUpload[j] = "\r";
 
-				while ((line = sr.ReadLine()) != null)
+				try
 				{
-					// ReadLine strips line endings, so the carriage return the controller expects
-					// is added back.
-					_textToUpload[i] = line + "\r";
-					i++;
+					while ((line = sr.ReadLine()) != null)
+					{
+						// A file longer than the array doubles it.
+						if (i == _textToUpload.Length)
+							Array.Resize(ref _textToUpload, i * 2);
+						// ReadLine strips line endings, so the carriage return the controller expects
+						// is added back.
+						_textToUpload[i] = line + "\r";
+						i++;
+					}
+				}
+				finally
+				{
+					sr.Close();
 				}
 
 				_numLines = i;
 
 				if (StatusEvent != null)
 					StatusEvent("Data File Loaded OK (" + _numLines.ToString() + " Lines)");
-
-				sr.Close();
 
 				return true;
 			}

@@ -868,20 +868,28 @@ namespace CommunicationsFrameWork
             {
                 if (StatusEvent != null) StatusEvent("Loading Data File ...");
                 _numLines = 0;
-                // All 512 slots are reset to a bare "\r" so that entries past _numLines never hold
-                // lines from an earlier file.
+                // The first 512 slots are reset to a bare "\r"; entries past _numLines are never
+                // sent, whatever an earlier file left there.
                 for (Int32 i = 0; i < 512; i++) _textToUpload[i] = "\r";
-                while(true)
+                try
                 {
-                    infile = reader.ReadLine();
-                    if (infile == null) break;
-                    // ReadLine strips line endings, so "\r" is added back because each uploaded
-                    // line is sent as a CR-terminated command.
-                    _textToUpload[_numLines] = infile + "\r";
-                    _numLines++;
+                    while(true)
+                    {
+                        infile = reader.ReadLine();
+                        if (infile == null) break;
+                        // A file longer than the array doubles it.
+                        if (_numLines == _textToUpload.Length) Array.Resize(ref _textToUpload, _numLines * 2);
+                        // ReadLine strips line endings, so "\r" is added back because each uploaded
+                        // line is sent as a CR-terminated command.
+                        _textToUpload[_numLines] = infile + "\r";
+                        _numLines++;
+                    }
+                }
+                finally
+                {
+                    reader.Close();
                 }
                 if (StatusEvent != null) StatusEvent("Data File Loaded OK (" + _numLines + " Lines)");
-                reader.Close();
                 return true;
             }
             return false;

@@ -322,7 +322,7 @@ namespace CommunicationsFrameWork
                 success = ReceiveLine(out reply);
                 if (success == false)
                 {
-                    if (ErrorCode == ErrorType.ERROR_RECEIVE_DATA_TIMEOUT)
+                    if (ErrorCode == ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT)
                     {
                         // An empty reply means nothing came back at all. Partial text means
                         // something came back that was not a complete line.
@@ -661,6 +661,7 @@ namespace CommunicationsFrameWork
                     // give it some more time
                     EndTimeOUT = DateTime.Now.AddMilliseconds((double)(ReceiveTimeOut * DELAY_FACTOR));
 
+                    databyte = byteData[0];
                     datastr += (char)byteData[0];
 
                     count += 1;
@@ -681,6 +682,12 @@ namespace CommunicationsFrameWork
                     {
                         break;
                     }
+                }
+                else if (DateTime.Now > EndTimeOUT)
+                {
+                    // A connection closed by the peer gives empty reads, not a timeout exception.
+                    ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT;
+                    return false;
                 }
 
                 Thread.Sleep(10);
@@ -780,6 +787,12 @@ namespace CommunicationsFrameWork
                         break;
                     }
                 }
+                else if (DateTime.Now > EndTimeOUT)
+                {
+                    // A connection closed by the peer gives empty reads, not a timeout exception.
+                    ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT;
+                    return false;
+                }
  
             }
 
@@ -792,16 +805,22 @@ namespace CommunicationsFrameWork
         {
             byte[] byteData = new byte[1];
 
-            // Reads one byte at a time until any SocketException ends the loop. With a 200 ms
-            // receive timeout, every flush costs at least about 200 ms even when no data is
-            // waiting.
+            // Reads one byte at a time until any SocketException, or an empty read, ends the
+            // loop. With a 200 ms receive timeout, every flush costs at least about 200 ms even
+            // when no data is waiting.
             while (true)
             {
                 Thread.Sleep(1);
                 try
                 {
                     m_socClient.ReceiveTimeout = 200;
-                    m_socClient.Receive(byteData, 0, 1, new SocketFlags());
+                    // An empty read means the peer has closed the connection, so nothing is
+                    // pending.
+                    if (m_socClient.Receive(byteData, 0, 1, new SocketFlags()) == 0)
+                    {
+                        lastRxData = "";
+                        break;
+                    }
                }
                 catch (SocketException) //CPL Device returns errors when there is no data available.
                 {
@@ -1023,8 +1042,7 @@ namespace CommunicationsFrameWork
 
                 // initialize the Schedule
                 i = 0;
-                 // Unused Schedule slots are preset to "\r". Schedule has 512 slots, so the file
-                 // can have at most 512 lines.
+                 // The first 512 Schedule slots are preset to "\r"; a longer file grows Schedule.
                  for (j = 0; j < 512; j++)
                 {
                 Schedule[j] = "\r";
@@ -1032,24 +1050,30 @@ namespace CommunicationsFrameWork
 
 
                 // copy lines to Schedule
-                while (true)
+                try
                 {
-                    sLine = inputStr.ReadLine();
-                    if (sLine == null)
-                        break;
-                    // Each line gets a '\r' terminator, which the controller needs to end the
-                    // command.
-                    Schedule[i] = sLine + (char)13;
-                    i++;
-                } // while
+                    while (true)
+                    {
+                        sLine = inputStr.ReadLine();
+                        if (sLine == null)
+                            break;
+                        if (i == Schedule.Length)
+                            Array.Resize(ref Schedule, i * 2);
+                        // Each line gets a '\r' terminator, which the controller needs to end the
+                        // command.
+                        Schedule[i] = sLine + (char)13;
+                        i++;
+                    } // while
+                }
+                finally
+                {
+                    // close the file
+                    inputStr.Close();
+                }
 
                 ScheduleLinesInt = i;
 
                 if(StatusEvent != null) StatusEvent("Schedule File OK " + ScheduleLinesInt.ToString() + " Lines");
-
-
-                // close the file
-                inputStr.Close();
 
                 return true;
 

@@ -1045,26 +1045,39 @@ namespace CommunicationsFrameWork
 
                 int index = 0;
 
-                // Every slot is reset to a bare carriage return so lines from an earlier, longer
-                // file do not remain.
+                // The first 512 slots are reset to a bare carriage return; slots past _numLines
+                // are never sent.
                 for (int j = 0; j < 512; j++)
                 {
                     _textToUpload[j] = "\r";
                 }
 
-                while(true)
+                try
                 {
-                    sText = _sr.ReadLine();
-                    if (sText == null)
+                    while(true)
                     {
-                        break;
-                    }
+                        sText = _sr.ReadLine();
+                        if (sText == null)
+                        {
+                            break;
+                        }
 
-                    // ReadLine strips the line ending, and a single '\r' is appended so each slot
-                    // is one complete device command.
-                    _textToUpload[index] = sText + "\r";
-                     
-                    index++;
+                        // A file longer than the array doubles it.
+                        if (index == _textToUpload.Length)
+                        {
+                            Array.Resize(ref _textToUpload, index * 2);
+                        }
+
+                        // ReadLine strips the line ending, and a single '\r' is appended so each slot
+                        // is one complete device command.
+                        _textToUpload[index] = sText + "\r";
+                         
+                        index++;
+                    }
+                }
+                finally
+                {
+                    _sr.Close();
                 }
 
                 // Only lines actually read are counted; the remaining slots are never sent.
@@ -1075,8 +1088,6 @@ namespace CommunicationsFrameWork
                     this.StatusEvent("Data File Loaded OK (" + _numLines.ToString() + " Lines)");
                 }
 
-                _sr.Close();
-            
                 return (true);
             }
 

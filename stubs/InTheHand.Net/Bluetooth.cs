@@ -128,9 +128,14 @@ namespace InTheHand.Net.Sockets
             return Tuple.Create(address, port);
         }
 
-        /// <summary>Connects to the named device only; any other address is not in range.</summary>
+        /// <summary>
+        /// Connects to the named device only; any other address is not in range, and nothing is
+        /// while the radio is off.
+        /// </summary>
         public void Connect(BluetoothEndPoint remoteEP)
         {
+            if (Bluetooth.BluetoothRadio.PrimaryRadio.Mode == Bluetooth.RadioMode.PowerOff)
+                throw new SocketException((int)SocketError.NetworkDown);
             Tuple<BluetoothAddress, int> device = StandInDevice();
             if (device == null || !device.Item1.Equals(remoteEP.Address))
                 throw new SocketException((int)SocketError.HostNotFound);
@@ -163,11 +168,10 @@ namespace InTheHand.Net.Sockets
             return new[] { new BluetoothDeviceInfo(device.Item1) };
         }
 
-        /// <summary>Ends the link; the client can connect again.</summary>
+        /// <summary>Ends the link and releases the client, which cannot connect again.</summary>
         public void Close()
         {
             socket.Close();
-            socket = NewSocket();
             RemoteEndPoint = null;
         }
 

@@ -142,6 +142,9 @@ public class LinkTests
             Assert.Equal(ErrorType.WARNING_BLUETOOTH_ALREADY_CONNECTED, link.ErrorCode);
             Converse(link);
             Assert.Equal(RadioMode.PowerOff, BluetoothRadio.PrimaryRadio.Mode);
+            Assert.True(link.Connect(), link.ErrorMessage);
+            Assert.True(link.IsOpen());
+            link.Dispose();
         }
         finally
         {
@@ -149,6 +152,62 @@ public class LinkTests
             Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", null);
         }
         Assert.Empty(new BluetoothCommunicationsFramework().SearchBluetoothDevices(10));
+    }
+
+    /// <summary>
+    /// A peer that sends 0x85 and closes: the char and its byte arrive, then reads, prompts and
+    /// an echoed command end in their timeouts instead of hanging.
+    /// </summary>
+    private static void PeerClosesTheLink(Func<int, CommunicationsFramework> connect)
+    {
+        TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+        peer.Start();
+        new Thread(() => { using (Socket s = peer.AcceptSocket()) s.Send(new byte[] { 0x85 }); }) { IsBackground = true }.Start();
+        try
+        {
+            CommunicationsFramework link = connect(((IPEndPoint)peer.LocalEndpoint).Port);
+            Assert.True(System.Threading.Tasks.Task.Run(() =>
+            {
+                string text;
+                byte b;
+                Assert.True(link.ReceiveChar(out text, out b));
+                Assert.Equal(0x85, b);
+                Assert.False(link.ReceiveChar(out text, out b));
+                Assert.Equal(ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT, link.ErrorCode);
+                Assert.False(link.ReceivePrompt(out text));
+                Assert.Equal(ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT, link.ErrorCode);
+                Assert.False(link.SendCommand("GET x\r"));
+                Assert.Equal(ErrorType.ERROR_SEND_ECHO_ON_COMMAND_TIMEOUT, link.ErrorCode);
+                link.Dispose();
+            }).Wait(60000), "hung");
+        }
+        finally
+        {
+            peer.Stop();
+        }
+    }
+
+    [Fact]
+    public void SocketAndBluetoothReadsEndWhenThePeerCloses()
+    {
+        PeerClosesTheLink(port =>
+        {
+            Settings.SocketOptions.IPAddress = "127.0.0.1";
+            Settings.SocketOptions.IPPort = (ushort)port;
+            SocketCommunicationsFramework link = new SocketCommunicationsFramework();
+            Assert.True(link.Connect());
+            return link;
+        });
+        PeerClosesTheLink(port =>
+        {
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", BT_ADDRESS + "=" + port);
+            Settings.BluetoothOptions.BtAddress = BT_ADDRESS;
+            BluetoothCommunicationsFramework link = new BluetoothCommunicationsFramework();
+            link.EnableBluetooth();
+            Assert.True(link.Connect(), link.ErrorMessage);
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", null);
+            return link;
+        });
     }
 
     [Fact]
@@ -209,6 +268,23 @@ public class LinkTests
         }
     }
 
+    [Fact]
+    public void EveryLinkLoadsADataFileOfMoreThan512Lines()
+    {
+        string file = Path.GetTempFileName();
+        File.WriteAllLines(file, System.Linq.Enumerable.Repeat("SET a 1", 513));
+        foreach (CommunicationsFramework link in new CommunicationsFramework[] { new SerialCommunicationsFramework(), new TransferCommunicationsFramework(), new SocketCommunicationsFramework(), new BluetoothCommunicationsFramework() })
+        {
+            var status = new List<string>();
+            link.Status += status.Add;
+            link.DataFileNameHex = file;
+            try { link.DataFileUpLoader(); }
+            catch (InvalidOperationException) { } // the serial port is not open; the file is loaded by then
+            Assert.Contains(status, s => s.Contains("513 Lines"));
+        }
+        File.Delete(file);
+    }
+
     /// <summary>The error of a serial SendCommandGetReply against a peer that answers so.</summary>
     private static ErrorType SerialReplyError(Func<string, string> answer)
     {
@@ -264,7 +340,7 @@ public class LinkTests
             SocketCommunicationsFramework link = new SocketCommunicationsFramework();
             Assert.True(link.Connect());
             Assert.False(link.SendCommandGetReply("GET x\r", out reply, out param));
-            Assert.Equal(ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT, link.ErrorCode);
+            Assert.Equal(ErrorType.ERROR_SEND_ECHO_ON_COMMAND_TIMEOUT, link.ErrorCode);
             link.Dispose();
         }
         finally
