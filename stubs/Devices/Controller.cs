@@ -89,9 +89,9 @@ namespace Devices
                         new Thread(() => { using (client) Run(client.GetStream()); }) { IsBackground = true }.Start();
                     }
                 }
-                catch (SocketException)
+                catch (Exception e) when (e is SocketException || e is InvalidOperationException)
                 {
-                    // stopped
+                    // stopped, while waiting or before
                 }
             }) { IsBackground = true }.Start();
             return listener;
