@@ -1,9 +1,3 @@
-using System.Xml.Serialization;
-using System.Windows;
-using System.Windows.Controls;
-using CommunicationsFrameWork;
-using Selbedor.Properties;
-
 namespace Selbedor {
 	/// <summary>
 	/// Values run from 0 upward in declared order. Inserting or reordering members shifts every

@@ -1,8 +1,3 @@
-using System.Net.Sockets;
-using System.IO.Ports;
-using CommunicationsFrameWork;
-using Selbedor.Properties;
-
 namespace Selbedor
 {
 	/// <summary>
