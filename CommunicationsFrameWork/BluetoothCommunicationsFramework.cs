@@ -352,14 +352,14 @@ namespace CommunicationsFrameWork
 				return false;
 			}
 
-			string tmpCmd = cmd;
+			string cmdOnly = cmd;
 			int sIdx = cmd.IndexOf(" ");
 			if (sIdx != -1)
-				tmpCmd = cmd.Substring(0, sIdx);
+				cmdOnly = cmd.Substring(0, sIdx);
 
 			// With no argument the command word still holds its trailing carriage return, which
 			// Trim removes.
-			if (!reply.StartsWith(tmpCmd.Trim()))
+			if (!reply.StartsWith(cmdOnly.Trim()))
 			{
 				ErrorCode = ErrorType.ERROR_RECEIVE_DATA_INVALID;
 				ErrorMessage = "Received data is invalid.";
@@ -861,15 +861,15 @@ namespace CommunicationsFrameWork
 			if (str.Length == 0)
 				return str;
 
-			string tmp = "";
+			string trimStr = "";
 
 			for (int i = 0; i < str.Length; i++)
 			{
 				if (!char.IsControl(str, i))
-					tmp += str[i];
+					trimStr += str[i];
 			}
 
-			return tmp;
+			return trimStr;
 		}
 
 		private byte[] StringToByte(string s)
@@ -898,30 +898,30 @@ namespace CommunicationsFrameWork
 					return false;
 			}
 
-			string rmsg = reply.Substring(sIdx, eIdx - sIdx);
+			string message = reply.Substring(sIdx, eIdx - sIdx);
 
 			if (eIdx + 4 >= reply.Length)
 				return false;
 
-			string cmsg = reply.Substring(eIdx + 1, 4);
+			string checksum = reply.Substring(eIdx + 1, 4);
 
-			byte[] bArr;
-			long ulCrcOut;
+			byte[] messageBytes;
+			long calculatedSum;
 			CRC16 crc16 = new CRC16();
 
-			bArr = StringToByte(rmsg);
-			ulCrcOut = crc16.CalculateCRC16(bArr, (short)bArr.Length);
+			messageBytes = StringToByte(message);
+			calculatedSum = crc16.CalculateCRC16(messageBytes, (short)messageBytes.Length);
 
 			// X4 gives at least four upper-case hex digits, so the sender's checksum must be upper
 			// case to match.
-			if (ulCrcOut.ToString("X4") != cmsg)
+			if (calculatedSum.ToString("X4") != checksum)
 			{
 				chksumErrorsFound = true;
 				return false;
 			}
 
-			rmsg = rmsg.Remove(0, 1);
-			reply = rmsg;
+			message = message.Remove(0, 1);
+			reply = message;
 
 			return true;
 		}

@@ -67,8 +67,6 @@ namespace CommunicationsFrameWork
 
         public long CalculateCRC16(byte[] dataFrame, short dataLength)
         {
-            long l;
-
             // The register is reset on every call, so an instance can be reused.
             CRC16_High = 0xFF;
             CRC16_Low = 0xFF;
@@ -77,23 +75,22 @@ namespace CommunicationsFrameWork
             {
                 // Each byte feeds its high nibble first.
                 CRC16_Update4Bits((byte)(dataFrame[i] >> 4));
-                CRC16_Update4Bits((byte)(dataFrame[i] & (byte)15));
+                CRC16_Update4Bits((byte)(dataFrame[i] & 0x0F));
             }
 
             // A zero byte becomes 1, so 0x3400 is returned as 0x3401 and the result always lies
             // between 0x0101 and 0xFFFF.
             if (CRC16_Low == 0)
             {
-                CRC16_Low = (byte)1;
+                CRC16_Low = 1;
             }
 
             if (CRC16_High == 0)
             {
-                CRC16_High = (byte)1;
+                CRC16_High = 1;
             }
 
-            l = (CRC16_High * 256) + CRC16_Low;
-            return (l);
+            return (CRC16_High * 256) + CRC16_Low;
         }
     }
 }

@@ -316,21 +316,21 @@ namespace CommunicationsFrameWork
                 ErrorMessage = reply.Substring(6);
                 return false;
             }
-            String originalCmd = cmd;
+            String cmdOnly = cmd;
             var    i           = cmd.IndexOf(" ");
-            if (i != -1) originalCmd = cmd.Substring(0, i);
+            if (i != -1) cmdOnly = cmd.Substring(0, i);
             // Only the first word of the command has to begin the reply. "SET 5\r" gives "SET", so
             // "SET,OK" passes. With no space, Trim drops the trailing "\r" before the comparison.
-            if (!reply.StartsWith(originalCmd.Trim()))
+            if (!reply.StartsWith(cmdOnly.Trim()))
             {
                 ErrorCode    = ErrorType.ERROR_RECEIVE_DATA_INVALID;
                 ErrorMessage = "Received data is invalid.";
                 return false;
             }
-            var delimeters = new[] {' ', ',', ':'};
+            var delimiters = new[] {' ', ',', ':'};
             // param[0] is the command name; adjacent delimiters such as ", " produce empty
             // entries.
-            param          = reply.Split(delimeters);
+            param          = reply.Split(delimiters);
             ErrorCode      = ErrorType.OK;
             ErrorMessage   = "";
             return true;
@@ -385,8 +385,8 @@ namespace CommunicationsFrameWork
                 }
                 // The echo is compared ignoring case and control characters, so "get\r" matches an
                 // echo of "GET 1".
-                var data2 = data.ToUpper().Trim();
-                if (!data2.StartsWith(TrimNonPrintables(cmd.ToUpper())))
+                var echo = data.ToUpper().Trim();
+                if (!echo.StartsWith(TrimNonPrintables(cmd.ToUpper())))
                 {
                     ErrorCode    = ErrorType.ERROR_SEND_ECHO_ON_COMMAND_INCORRECT;
                     ErrorMessage = "Send echo on command incorrect.";
@@ -813,7 +813,7 @@ namespace CommunicationsFrameWork
             // A reply is valid only when it holds a '#', then a separator ("\t@" is searched
             // first, then "@"), then four checksum characters. On success reply is rewritten in
             // place to the message without '#' or checksum.
-            String tChksume, Msg;
+            String checksum, message;
             chksumErrorsFound = false;
             var f = reply.IndexOf("#", 0);
             if (f == -1) return false;
@@ -825,25 +825,25 @@ namespace CommunicationsFrameWork
             }
             // The checksummed text runs from the '#' up to, but not including, the separator, so
             // the '#' itself is part of the CRC input.
-            Msg = reply.Substring(f, s - f);
+            message = reply.Substring(f, s - f);
             // Substring(s + 1, 4) needs s + 5 <= Length, so this guard passes only when at least
             // four characters follow the separator index.
             if (s + 4 >= reply.Length) return false;
-            tChksume = reply.Substring(s + 1, 4);
-            var data  = StringToByte(Msg);
+            checksum = reply.Substring(s + 1, 4);
+            var data  = StringToByte(message);
             var chk   = new CRC16();
-            var temp0 = chk.CalculateCRC16(data, (Int16)data.Length);
+            var calculatedSum = chk.CalculateCRC16(data, (Int16)data.Length);
             // The checksum is compared as exactly four uppercase hex digits. A CRC of 0x1A2B must
             // appear as "1A2B"; "1a2b" or "1A2" is reported as a checksum error.
-            if (temp0.ToString("X4") != tChksume)
+            if (calculatedSum.ToString("X4") != checksum)
             {
                 chksumErrorsFound = true;
                 return false;
             }
             // The leading '#' is stripped so callers can match the reply against the command name.
             // For example, "#PING@xxxx" becomes "PING".
-            Msg   = Msg.Remove(0, 1);
-            reply = Msg;
+            message = message.Remove(0, 1);
+            reply   = message;
             return true;
         }
 
@@ -854,7 +854,7 @@ namespace CommunicationsFrameWork
         private Boolean FillUpLoadArray()
         {
             System.IO.StreamReader reader = null;
-            String infile = String.Empty;
+            String line = String.Empty;
             try
             {
                 var fs = new System.IO.FileStream(DataFileNameHex, System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -875,13 +875,13 @@ namespace CommunicationsFrameWork
                 {
                     while(true)
                     {
-                        infile = reader.ReadLine();
-                        if (infile == null) break;
+                        line = reader.ReadLine();
+                        if (line == null) break;
                         // A file longer than the array doubles it.
                         if (_numLines == _textToUpload.Length) Array.Resize(ref _textToUpload, _numLines * 2);
                         // ReadLine strips line endings, so "\r" is added back because each uploaded
                         // line is sent as a CR-terminated command.
-                        _textToUpload[_numLines] = infile + "\r";
+                        _textToUpload[_numLines] = line + "\r";
                         _numLines++;
                     }
                 }

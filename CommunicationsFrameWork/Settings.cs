@@ -118,7 +118,7 @@ namespace CommunicationsFrameWork
 
             path = Path.Combine(path, "CommunicationSettings.ini");
 
-            // Wite user settings
+            // Write user settings
             IniFile ini = new IniFile(path);
 
             ini.WriteValue("PortOptions", "PortName", PortOptions.PortName);

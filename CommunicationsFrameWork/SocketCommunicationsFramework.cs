@@ -33,8 +33,8 @@ namespace CommunicationsFrameWork
         private string lastRxData = "";
 
         /////////////////////////////////////////////////////////////////////
-        // CSocketCommunicationsFramework Constructor
-        // ------------------------------------------
+        // SocketCommunicationsFramework Constructor
+        // -----------------------------------------
         // Initializes the TCP/IP Socket for connecting to the server...
         /////////////////////////////////////////////////////////////////////
         public SocketCommunicationsFramework()
@@ -51,7 +51,7 @@ namespace CommunicationsFrameWork
             // Fixed capacity of 512 lines, filled by FillUpLoadArray.
             Schedule = new String[512];
            
-        } // End CSocketCommunicationsFramework
+        } // End SocketCommunicationsFramework
 
 
 
@@ -120,8 +120,7 @@ namespace CommunicationsFrameWork
 
 
                 IPAdr    = IPAddress.Parse(Settings.SocketOptions.IPAddress);
-                // The port value is cast to Int32 for the IPEndPoint constructor.
-                endPoint = new IPEndPoint(IPAdr, (Int32)Settings.SocketOptions.IPPort);
+                endPoint = new IPEndPoint(IPAdr, Settings.SocketOptions.IPPort);
             }
             catch(SocketException)
             {
@@ -251,13 +250,13 @@ namespace CommunicationsFrameWork
 
 
                 // extract upto first space
-                string replycmdname = cmd;
+                string cmdOnly = cmd;
                 int pos = cmd.IndexOf(" ");
-                if (pos != -1) replycmdname = cmd.Substring(0, pos);
+                if (pos != -1) cmdOnly = cmd.Substring(0, pos);
 
                 // The reply must echo the command's first word. For example, "GET 1" needs a reply
                 // starting with "GET".
-                if (reply.StartsWith(replycmdname.Trim()) == false)
+                if (reply.StartsWith(cmdOnly.Trim()) == false)
                 {
                     ErrorCode = ErrorType.ERROR_RECEIVE_DATA_INVALID;
                     ErrorMessage = "Received data is invalid.";
@@ -328,13 +327,13 @@ namespace CommunicationsFrameWork
                         // something came back that was not a complete line.
                         if (reply.Length == 0)
                         {
-                            ErrorCode = (ErrorType.ERROR_SEND_ECHO_ON_COMMAND_TIMEOUT);
-                            ErrorMessage = ("Send echo on command timed out.");
+                            ErrorCode = ErrorType.ERROR_SEND_ECHO_ON_COMMAND_TIMEOUT;
+                            ErrorMessage = "Send echo on command timed out.";
                         }
                         else
                         {
-                            ErrorCode = (ErrorType.ERROR_SEND_ECHO_ON_COMMAND_INCORRECT);
-                            ErrorMessage = ("Send echo on command incorrect.");
+                            ErrorCode = ErrorType.ERROR_SEND_ECHO_ON_COMMAND_INCORRECT;
+                            ErrorMessage = "Send echo on command incorrect.";
                         }
                     }
                     return false;
@@ -348,8 +347,7 @@ namespace CommunicationsFrameWork
                 // '\r' on cmd does not have to appear in the trimmed echo.
                 if (reply.ToUpper().Trim().StartsWith(TrimNonPrintables(cmd.ToUpper())) == false)
                 {
-                    ErrorCode = ErrorType.ERROR_SEND_ECHO_ON_COMMAND_INCORRECT
-                        ;
+                    ErrorCode = ErrorType.ERROR_SEND_ECHO_ON_COMMAND_INCORRECT;
                     ErrorMessage = "Send echo on command incorrect.";
                     return false;
                 }
@@ -447,16 +445,16 @@ namespace CommunicationsFrameWork
 
 
 
-            int WaitForRequesteData_Mili_Seconds;
+            int WaitForRequestedData_Milliseconds;
             // Each blocking receive waits 200 ms, or twice ReceiveTimeOut when that is below 100.
             // For example, a ReceiveTimeOut of 40 gives 80 ms.
             if (ReceiveTimeOut >= 100)
             {
-                WaitForRequesteData_Mili_Seconds = (Int32)(Convert.ToDouble(200));
+                WaitForRequestedData_Milliseconds = 200;
             }
             else
             {
-                WaitForRequesteData_Mili_Seconds = (Int32)(Convert.ToDouble(ReceiveTimeOut * DELAY_FACTOR));
+                WaitForRequestedData_Milliseconds = ReceiveTimeOut * DELAY_FACTOR;
             }
 
             data = "";
@@ -473,12 +471,12 @@ namespace CommunicationsFrameWork
             else if(lastRxData.Length >= MAX_REPLY_LENGTH)
             {
                 data = TrimNonPrintables(lastRxData);
-                ErrorCode = (ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED);
+                ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED;
                 return false;
             }
             
             // if not, read new data
-            DateTime EndTimeOUT = DateTime.Now.AddMilliseconds((double)(ReceiveTimeOut * DELAY_FACTOR));
+            DateTime EndTimeOUT = DateTime.Now.AddMilliseconds(ReceiveTimeOut * DELAY_FACTOR);
             
 
             while (true)
@@ -488,11 +486,11 @@ namespace CommunicationsFrameWork
                 // ------------------------
                 try
                 {
-                    // receive whetever available
+                    // receive whatever available
                     CharsReceived = 0;
                     if (m_socClient == null) return (false);
 
-                    m_socClient.ReceiveTimeout = WaitForRequesteData_Mili_Seconds;
+                    m_socClient.ReceiveTimeout = WaitForRequestedData_Milliseconds;
                     // Reads only what is already available, at most 64 bytes per pass, so the
                     // Receive call does not block. When nothing has arrived it sleeps 10 ms and
                     // polls again.
@@ -520,14 +518,14 @@ namespace CommunicationsFrameWork
                         // give it some more time
                         if (DateTime.Now > EndTimeOUT)
                         {
-                            ErrorCode = (ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT);
+                            ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT;
                             return false;
                         }
                         continue;
                     }
                     else
                     {
-                        ErrorCode = (ErrorType.ERROR_RECEIVE_SOCKET_FRAME_UNKNOWN);
+                        ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_UNKNOWN;
                         return (false);
                     }
                 }
@@ -535,7 +533,7 @@ namespace CommunicationsFrameWork
                 // User Cancel
                 if (Cancel == true)
                 {
-                    ErrorCode = (ErrorType.ERROR_USER_CANCEL);
+                    ErrorCode = ErrorType.ERROR_USER_CANCEL;
                     return false;
                 }
 
@@ -559,7 +557,7 @@ namespace CommunicationsFrameWork
                     if(data.Length >= MAX_REPLY_LENGTH)
                     {
                         data = TrimNonPrintables(data);
-                        ErrorCode = (ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED);
+                        ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED;
                         return false;
                     }
                     return true;
@@ -567,14 +565,14 @@ namespace CommunicationsFrameWork
                 else if(lastRxData.Length >= MAX_REPLY_LENGTH)
                 {
                     data = TrimNonPrintables(lastRxData);
-                    ErrorCode = (ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED);
+                    ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED;
                     return false;
                 }
 
 
                 // otherwise give it some more time
                 if (CharsReceived > 0)
-                    EndTimeOUT = DateTime.Now.AddMilliseconds((double)(ReceiveTimeOut * DELAY_FACTOR));
+                    EndTimeOUT = DateTime.Now.AddMilliseconds(ReceiveTimeOut * DELAY_FACTOR);
                 if (DateTime.Now > EndTimeOUT)
                 {
                     break;
@@ -583,7 +581,7 @@ namespace CommunicationsFrameWork
 
             } // loop
 
-            ErrorCode = (ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT);
+            ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_TIMEOUT;
             return (false);
         } // End ReceiveLine
 
@@ -599,7 +597,7 @@ namespace CommunicationsFrameWork
         public override Boolean ReceiveChar(out string datastr, out byte databyte)
         {
             int count = 0;
-            Int32 WaitForRequesteData_Mili_Seconds;
+            Int32 WaitForRequestedData_Milliseconds;
             byte[] byteData = new byte[1];
             int CharsReceived;
 
@@ -608,21 +606,21 @@ namespace CommunicationsFrameWork
 
             if (ReceiveTimeOut >= 100)
             {
-                WaitForRequesteData_Mili_Seconds = (Int32)(Convert.ToDouble(200));
+                WaitForRequestedData_Milliseconds = 200;
             }
             else
             {
-                WaitForRequesteData_Mili_Seconds = (Int32)(Convert.ToDouble(ReceiveTimeOut * DELAY_FACTOR));
+                WaitForRequestedData_Milliseconds = ReceiveTimeOut * DELAY_FACTOR;
             }
 
             count = 0;
-            DateTime EndTimeOUT = DateTime.Now.AddMilliseconds((double)(ReceiveTimeOut * DELAY_FACTOR));
+            DateTime EndTimeOUT = DateTime.Now.AddMilliseconds(ReceiveTimeOut * DELAY_FACTOR);
             while (true)
             {
                 // receive next 1 byte
                 try
                 {
-                    m_socClient.ReceiveTimeout = WaitForRequesteData_Mili_Seconds;
+                    m_socClient.ReceiveTimeout = WaitForRequestedData_Milliseconds;
                     CharsReceived = m_socClient.Receive(byteData, 0, 1, new SocketFlags());
                 }
                 catch (SocketException exc) //CPL Device returns errors when there is no data available.
@@ -650,7 +648,7 @@ namespace CommunicationsFrameWork
 
                 if (Cancel == true)
                 {
-                    ErrorCode = (ErrorType.ERROR_USER_CANCEL);
+                    ErrorCode = ErrorType.ERROR_USER_CANCEL;
                     return false;
                 }
 
@@ -659,7 +657,7 @@ namespace CommunicationsFrameWork
                 if (CharsReceived == 1)
                 {
                     // give it some more time
-                    EndTimeOUT = DateTime.Now.AddMilliseconds((double)(ReceiveTimeOut * DELAY_FACTOR));
+                    EndTimeOUT = DateTime.Now.AddMilliseconds(ReceiveTimeOut * DELAY_FACTOR);
 
                     databyte = byteData[0];
                     datastr += (char)byteData[0];
@@ -670,7 +668,7 @@ namespace CommunicationsFrameWork
                     // to many chars , something wrong !
                     if (count >= MAX_REPLY_LENGTH)
                     {
-                        ErrorCode = (ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED);
+                        ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED;
                         return (false);
                     }
 
@@ -708,7 +706,7 @@ namespace CommunicationsFrameWork
         public override Boolean ReceivePrompt(out String data)
         {
             int count = 0;
-            int WaitForRequesteData_Mili_Seconds;
+            int WaitForRequestedData_Milliseconds;
             byte[] byteData = new byte[1];
             int CharsReceived;
 
@@ -716,14 +714,14 @@ namespace CommunicationsFrameWork
 
             if (ReceiveTimeOut >= 100)
             {
-                WaitForRequesteData_Mili_Seconds = (Int32)(Convert.ToDouble(200));
+                WaitForRequestedData_Milliseconds = 200;
             }
             else
             {
-                WaitForRequesteData_Mili_Seconds = (Int32)(Convert.ToDouble(ReceiveTimeOut * DELAY_FACTOR));
+                WaitForRequestedData_Milliseconds = ReceiveTimeOut * DELAY_FACTOR;
             }
 
-            DateTime EndTimeOUT = DateTime.Now.AddMilliseconds((double)(ReceiveTimeOut * DELAY_FACTOR));
+            DateTime EndTimeOUT = DateTime.Now.AddMilliseconds(ReceiveTimeOut * DELAY_FACTOR);
 
             while (true)
             {
@@ -732,7 +730,7 @@ namespace CommunicationsFrameWork
                 // receive next 1 byte
                 try
                 {
-                    m_socClient.ReceiveTimeout = WaitForRequesteData_Mili_Seconds;
+                    m_socClient.ReceiveTimeout = WaitForRequestedData_Milliseconds;
                     CharsReceived = m_socClient.Receive(byteData, 0, 1, new SocketFlags());
                 }
                 catch (SocketException exc) //CPL Device returns errors when there is no data available.
@@ -760,7 +758,7 @@ namespace CommunicationsFrameWork
 
                 if (Cancel == true)
                 {
-                    ErrorCode = (ErrorType.ERROR_USER_CANCEL);
+                    ErrorCode = ErrorType.ERROR_USER_CANCEL;
                     return false;
                 }
 
@@ -768,7 +766,7 @@ namespace CommunicationsFrameWork
                 if (CharsReceived == 1)
                 {
                     // give it some more time
-                    EndTimeOUT = DateTime.Now.AddMilliseconds((double)(ReceiveTimeOut * DELAY_FACTOR));
+                    EndTimeOUT = DateTime.Now.AddMilliseconds(ReceiveTimeOut * DELAY_FACTOR);
 
                     data += (char)byteData[0];
 
@@ -777,7 +775,7 @@ namespace CommunicationsFrameWork
                     // to many chars , something wrong !
                     if (count >= MAX_REPLY_LENGTH)
                     {
-                        ErrorCode = (ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED);
+                        ErrorCode = ErrorType.ERROR_RECEIVE_SOCKET_FRAME_MAX_LENGTH_EXCEEDED;
                         return (false);
                     }
 
@@ -942,8 +940,8 @@ namespace CommunicationsFrameWork
         {
             chksumErrorsFound = false;
 
-            String tmp;
-            String tmpsum;
+            String message;
+            String checksum;
 
             Int32 start = reply.IndexOf("#", 0);
             if (start == -1)
@@ -962,7 +960,7 @@ namespace CommunicationsFrameWork
             // The CRC covers the raw text from '#' up to but not including the terminator, so the
             // '#' is part of it and control characters are not yet stripped. A "\t@" terminator
             // keeps the tab out of the sum.
-            tmp = reply.Substring(start, (end - start));
+            message = reply.Substring(start, (end - start));
 
             //------------------
             //  get check sum
@@ -991,23 +989,23 @@ namespace CommunicationsFrameWork
             // The four characters after '@' must match the CRC as upper-case hex padded to four
             // digits. For example, a sum of 0x1A must arrive as "001A"; lower-case hex counts as a
             // checksum error.
-            tmpsum = trimmed.Substring(end + 1, 4);
+            checksum = trimmed.Substring(end + 1, 4);
 
             CRC16 crc16 = new CRC16();
-            byte[] tmpbytes = StringToByte(tmp);
+            byte[] messageBytes = StringToByte(message);
 
             Int64 calculatedSum;
 
-            calculatedSum = crc16.CalculateCRC16(tmpbytes, (short)tmpbytes.Length);
-            if (calculatedSum.ToString("X4") != tmpsum)
+            calculatedSum = crc16.CalculateCRC16(messageBytes, (short)messageBytes.Length);
+            if (calculatedSum.ToString("X4") != checksum)
             {
                 chksumErrorsFound = true;
                 return (false);
             }
 
             // remove the starting #
-            tmp = tmp.Remove(0, 1);
-            reply = tmp;
+            message = message.Remove(0, 1);
+            reply = message;
 
 
             return (true);

@@ -320,11 +320,11 @@ namespace CommunicationsFrameWork
 
             // SetOptions applies only to a SerialConnection, which is what the constructor
             // installs.
-            SerialConnection serwin = this.TransferConnection as SerialConnection;
+            SerialConnection serialConnection = this.TransferConnection as SerialConnection;
 
-            if (serwin != null)
+            if (serialConnection != null)
             {
-                serwin.SetOptions(options);
+                serialConnection.SetOptions(options);
             }
 
             // Short timeouts apply while opening. SendData and the receive methods set their own
@@ -961,7 +961,7 @@ namespace CommunicationsFrameWork
         {
             chksumErrorsFound = false;
 
-            string str1, str2;
+            string message, checksum;
 
             // Expected frame: '#', payload, '@', then four uppercase hex digits. Text before '#'
             // and after the four digits is ignored.
@@ -985,7 +985,7 @@ namespace CommunicationsFrameWork
             }
 
             // The CRC covers the '#' and the payload, up to but not including the footer.
-            str1 = reply.Substring(headerIndex, footerIndex - headerIndex);
+            message = reply.Substring(headerIndex, footerIndex - headerIndex);
 
             // The four checksum characters must all be present. In "#STAT 1@ABCD", '@' is at 7, so
             // the length must be at least 12.
@@ -994,28 +994,28 @@ namespace CommunicationsFrameWork
                 return (false);
             }             
 
-            str2 = reply.Substring(footerIndex + 1, 4);
+            checksum = reply.Substring(footerIndex + 1, 4);
 
-            byte[] crcArray;
-            long l;
+            byte[] messageBytes;
+            long calculatedSum;
             CRC16 crc = new CRC16();
 
-            crcArray = StringToByte(str1);
-            l = crc.CalculateCRC16(crcArray, (short)crcArray.Length);
+            messageBytes = StringToByte(message);
+            calculatedSum = crc.CalculateCRC16(messageBytes, (short)messageBytes.Length);
 
             // X4 gives uppercase hex, so lowercase digits from the device count as a checksum
             // error. CalculateCRC16 never returns a zero byte, and the comparison is against that
             // adjusted value.
-            if (l.ToString("X4") != str2)
+            if (calculatedSum.ToString("X4") != checksum)
             {
                 chksumErrorsFound = true;
                 return (false);
             }
 
             // The payload handed back has its leading '#' removed.
-            str1 = str1.Remove(0, 1);
+            message = message.Remove(0, 1);
 
-            reply = str1;
+            reply = message;
             return (true);
         }
         /**************************************************************************************************/
