@@ -124,7 +124,7 @@ namespace MSPBSL {
             int retVal;
             // The password covers the 32 bytes ending at 0xFFFF. On failure the target is reset
             // out of the loader, the port is closed and the error is returned.
-            if((retVal = bslComm.bslTxRx((byte) BSLComm.BSL_TXPWORD, 0xFFE0, 32, password, null)) != Error.NONE) {
+            if((retVal = bslComm.bslTxRx(BSLComm.BSL_TXPWORD, 0xFFE0, 32, password, null)) != Error.NONE) {
                 bslComm.bslReset(false, invertReset);
                 ssp.ComDone();
                 bslComm = null;
@@ -136,7 +136,7 @@ namespace MSPBSL {
             // MSP430X: Memory Offset
             if(msp430x) {
                 // Offset 0 makes the 16-bit read below address the lowest 64 KB.
-                if((retVal = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0x00000, 0, null, null)) != Error.NONE) {
+                if((retVal = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, 0, null, null)) != Error.NONE) {
                     return retVal;
                 }
             }
@@ -145,7 +145,7 @@ namespace MSPBSL {
             byte[] blk = new byte[MAX_DATA_BYTES];
             // Reads 14 bytes from 0x0FF0. Bytes 0-1 are the device type and bytes 10-11 the BSL
             // version, high byte first. Example: 0x01 and 0x61 give bslVer 0x0161.
-            if((retVal = bslComm.bslTxRx((byte) BSLComm.BSL_RXBLK, 0x0FF0, 14, null, blk)) == Error.NONE) {
+            if((retVal = bslComm.bslTxRx(BSLComm.BSL_RXBLK, 0x0FF0, 14, null, blk)) == Error.NONE) {
                 this.devTypeHi = blk[0];
                 this.devTypeLo = blk[1];
 
@@ -188,7 +188,7 @@ namespace MSPBSL {
             // Needs only Connect, not Init. 0xA506 travels in the length field as the erase
             // parameter.
             CheckConnectedState();
-            return bslComm.bslTxRx((byte) BSLComm.BSL_MERAS, 0xFF00, 0xA506, null, null);
+            return bslComm.bslTxRx(BSLComm.BSL_MERAS, 0xFF00, 0xA506, null, null);
         }
 
         /// <summary>
@@ -208,12 +208,12 @@ namespace MSPBSL {
                 segmentAddr &= 0xFFFF;
             }
 
-            retVal = bslComm.bslTxRx((byte) BSLComm.BSL_ERASE, (ulong) segmentAddr, 0xA502, null, null);
+            retVal = bslComm.bslTxRx(BSLComm.BSL_ERASE, (ulong) segmentAddr, 0xA502, null, null);
 
             if(msp430x) {
-                int tmp = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, 0, null, null);
+                int offsetBackRetVal = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, 0, null, null);
                 if(retVal == Error.NONE) {
-                    retVal = tmp;
+                    retVal = offsetBackRetVal;
                 }
             }
 
@@ -236,12 +236,12 @@ namespace MSPBSL {
                 sectionAddr &= 0xFFFF;
             }
 
-            retVal = bslComm.bslTxRx((byte) BSLComm.BSL_ERASE, (ulong) sectionAddr, 0xA504, null, null);
+            retVal = bslComm.bslTxRx(BSLComm.BSL_ERASE, (ulong) sectionAddr, 0xA504, null, null);
 
             if(msp430x) {
-                int tmp = bslComm.bslTxRx((byte) BSLComm.BSL_MEMOFFSET, 0, 0, null, null);
+                int offsetBackRetVal = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, 0, null, null);
                 if(retVal == Error.NONE) {
-                    retVal = tmp;
+                    retVal = offsetBackRetVal;
                 }
             }
 
@@ -278,7 +278,7 @@ namespace MSPBSL {
                     // HasValue forces the first offset to be sent, since GetValueOrDefault alone
                     // would match a high word of 0.
                     if(memoryHigh != currMemHigh.GetValueOrDefault() || !currMemHigh.HasValue) {
-                        // change the memory offset, only if neccecary
+                        // change the memory offset, only if necessary
                         if((retVal = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, memoryHigh, null, null)) != Error.NONE) {
                             // A failure stops the loop. The offset reset below still runs, and the
                             // first error is kept.
@@ -295,7 +295,7 @@ namespace MSPBSL {
                 else
                     lengthShort = (ushort) length;
 
-                if((retVal = bslComm.bslTxRx((byte) BSLComm.BSL_RXBLK, memoryLow, lengthShort, null, localBuffer)) != Error.NONE) {
+                if((retVal = bslComm.bslTxRx(BSLComm.BSL_RXBLK, memoryLow, lengthShort, null, localBuffer)) != Error.NONE) {
                     break;
                 }
 
@@ -347,7 +347,7 @@ namespace MSPBSL {
                 if(msp430x) {
                     ushort memoryHigh = (ushort) ( verifyAddr >> 16 );
                     if(memoryHigh != currMemHigh.GetValueOrDefault() || !currMemHigh.HasValue) {
-                        // change the memory offset, only if neccecary
+                        // change the memory offset, only if necessary
                         if((retVal = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, memoryHigh, null, null)) != Error.NONE) {
                             break;
                         }
@@ -362,7 +362,7 @@ namespace MSPBSL {
                 else
                     lengthShort = (ushort) length;
 
-                if((retVal = bslComm.bslTxRx((byte) BSLComm.BSL_RXBLK, memoryLow, lengthShort, null, localBuffer)) != Error.NONE) {
+                if((retVal = bslComm.bslTxRx(BSLComm.BSL_RXBLK, memoryLow, lengthShort, null, localBuffer)) != Error.NONE) {
                     break;
                 }
 
@@ -420,7 +420,7 @@ namespace MSPBSL {
                 if(msp430x) {
                     ushort memoryHigh = (ushort) ( checkAddr >> 16 );
                     if(memoryHigh != currMemHigh.GetValueOrDefault() || !currMemHigh.HasValue) {
-                        // change the memory offset, only if neccecary
+                        // change the memory offset, only if necessary
                         if((retVal = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, memoryHigh, null, null)) != Error.NONE) {
                             break;
                         }
@@ -435,7 +435,7 @@ namespace MSPBSL {
                 else
                     lengthShort = (ushort) length;
 
-                if((retVal = bslComm.bslTxRx((byte) BSLComm.BSL_RXBLK, memoryLow, lengthShort, null, localBuffer)) != Error.NONE) {
+                if((retVal = bslComm.bslTxRx(BSLComm.BSL_RXBLK, memoryLow, lengthShort, null, localBuffer)) != Error.NONE) {
                     break;
                 }
 
@@ -467,7 +467,7 @@ namespace MSPBSL {
         }
 
         /// <summary>
-        /// Checks that the specified data in the processors Flash has been erased.  This is done by the BSL and is faser than EraseCheck, but BSL version must be 1.6 or greater.
+        /// Checks that the specified data in the processors Flash has been erased.  This is done by the BSL and is faster than EraseCheck, but BSL version must be 1.6 or greater.
         /// </summary>
         /// <param name="checkAddr">The address to start checking.</param>
         /// <param name="length">The quantity of data to check.</param>
@@ -489,14 +489,14 @@ namespace MSPBSL {
 
             // One command covers the whole range. length is cast to ushort, so only its low 16
             // bits are sent. A NAK is reported as ERASE_CHECK_FAILED.
-            retVal = bslComm.bslTxRx((byte) BSLComm.BSL_ECHECK, (ulong) checkAddr, (ushort) length, null, null);
+            retVal = bslComm.bslTxRx(BSLComm.BSL_ECHECK, (ulong) checkAddr, (ushort) length, null, null);
             if(retVal == Error.RX_NAK)
                 retVal = Error.ERASE_CHECK_FAILED;
 
             if(msp430x) {
-                int tmp = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, 0, null, null);
+                int offsetBackRetVal = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, 0, null, null);
                 if(retVal == Error.NONE) {
-                    retVal = tmp;
+                    retVal = offsetBackRetVal;
                 }
             }
 
@@ -531,7 +531,7 @@ namespace MSPBSL {
                 if(msp430x) {
                     ushort memHigh = (ushort) ( writeAddr >> 16 );
                     if(memHigh != currMemHigh.GetValueOrDefault() || !currMemHigh.HasValue) {
-                        // change the memory offset, only if neccecary
+                        // change the memory offset, only if necessary
                         if((retVal = bslComm.bslTxRx(BSLComm.BSL_MEMOFFSET, 0, memHigh, null, null)) != Error.NONE) {
                             break;
                         }
@@ -550,14 +550,14 @@ namespace MSPBSL {
                 // caller's buffer.
                 Array.Copy(buffer, offset, buff, 0, lengthShort);
 
-                if((retVal = bslComm.bslTxRx((byte) BSLComm.BSL_TXBLK, memoryLow, lengthShort, buff, null)) != Error.NONE) {
+                if((retVal = bslComm.bslTxRx(BSLComm.BSL_TXBLK, memoryLow, lengthShort, buff, null)) != Error.NONE) {
                     break;
                 }
                 // Read-back happens only for BSL versions below 1.40. For later versions, verify
                 // has no effect here.
                 if(verify && bslVer < 0x0140) {
                     // verify it
-                    if((retVal = bslComm.bslTxRx((byte) BSLComm.BSL_RXBLK, memoryLow, lengthShort, null, buff2)) != Error.NONE) {
+                    if((retVal = bslComm.bslTxRx(BSLComm.BSL_RXBLK, memoryLow, lengthShort, null, buff2)) != Error.NONE) {
                         break;
                     }
 

@@ -72,9 +72,9 @@ namespace MSPBSL {
             // Three tries, each waiting 200 ms for DATA_ACK after the sync byte.
             for( t = 0; t < 3; t++ ) {
                 ssp.PurgeRx();
-                ssp.ComTxHeader( (byte) BSL_SYNC );
+                ssp.ComTxHeader( BSL_SYNC );
 
-                if( ssp.ComRxByte( out rx, 200 ) == Error.NONE && rx == (byte) SSP.DATA_ACK )
+                if( ssp.ComRxByte( out rx, 200 ) == Error.NONE && rx == SSP.DATA_ACK )
                     return Error.NONE;
 
             }
@@ -89,7 +89,7 @@ namespace MSPBSL {
             // addr reach the target. MSP430X callers set the upper bits with BSL_MEMOFFSET.
             byte[] outData = new byte[SSP.MAX_FRAME_SIZE];
             int retval;
-            ushort length_with_hdr = ( 4 );
+            ushort length_with_hdr = 4;
 
             // preparation for odd address or odd number of bytes:
             // For an odd address the address is decremented and a 0xFF byte is

@@ -40,7 +40,7 @@ namespace MSPBSL {
                             return null;
                         currStartAddress = Convert.ToUInt16(asciiArray, 16);
                     }
-                    else if(currLine == "q" || currLine == null) {
+                    else if(currLine == "q") {
                         // end of file
                         if(dataBytes.Count > 0)
                             fwRegion.Add(new FWRegion(currStartAddress, dataBytes.ToArray()));

@@ -35,12 +35,12 @@ namespace MSPBSL {
 
         private int lastError = Error.NONE;
 
-        public const int MAX_FRAME_SIZE = ( 256 );
+        public const int MAX_FRAME_SIZE = 256;
         /// <summary>
         /// Sequence numbers live in the header's low nibble, so they wrap modulo 16.
         /// </summary>
-        public const int MAX_FRAME_COUNT = ( 16 );	// 4-bit packet No.
-        public const int MAX_ERR_COUNT = ( 5 );
+        public const int MAX_FRAME_COUNT = 16;	// 4-bit packet No.
+        public const int MAX_ERR_COUNT = 5;
         
         /// <summary>
         /// Holds the last received data frame: header, a zero byte, the length twice, the data from
@@ -300,7 +300,7 @@ namespace MSPBSL {
                                 return false;
                             case DATA_FRAME:
                                 if( rxNum == reqNo ) {
-                                    if( this.ComRxFrame( rxNum ) == 0 ) {
+                                    if( this.ComRxFrame( rxNum ) == Error.NONE ) {
                                         this.lastError = Error.NONE;
                                         return true;
                                     }
