@@ -424,7 +424,7 @@ namespace Selbedor
 		protected ErrorCode Send(PacketIdentifier packetID, byte[] data)
 		{
 			byte[] buffer = new byte[PACKET_LENGTH];
-			buffer[0] = DLE; //Echo 
+			buffer[0] = DLE; //DLE
 			buffer[1] = STX;  //STX
 
 			// The identifier starts at offset 4. Offsets 2 and 3 are filled once the frame length
@@ -432,7 +432,7 @@ namespace Selbedor
 			Int16 index = 4;
 			if (packetID.value == DLE)
 			{
-				buffer[index++] = DLE; //echo
+				buffer[index++] = DLE; //byte-stuffing
 			}
 			buffer[index++] = packetID.value;
 
@@ -818,12 +818,12 @@ namespace Selbedor
 			// Milliseconds since 1970-01-01; earlier times are clamped because the field is
 			// unsigned. DateTime subtraction ignores Kind, so the time is sent as given, local or
 			// UTC. For example, 00:00:01 on that day gives 1000.
-			DateTime reddit = new DateTime(1970, 1, 1);
-			if (time < reddit)
+			DateTime epoch = new DateTime(1970, 1, 1);
+			if (time < epoch)
 			{
-				time = reddit;
+				time = epoch;
 			}
-			TimeSpan diff = time - reddit;
+			TimeSpan diff = time - epoch;
 			packet.time = (UInt64)(diff.TotalMilliseconds);
 			byte[] data = ConversionUtil.SerializeBin(packet);
 			PacketIdentifier packetID = new PacketIdentifier();

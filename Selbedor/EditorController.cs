@@ -32,14 +32,14 @@ namespace Selbedor
 		protected static Grid NewEditorGrid()
 		{
 			Grid grid = new Grid();
-			ColumnDefinition cd0 = new ColumnDefinition();
-			cd0.Width = GridLength.Auto;
-			grid.ColumnDefinitions.Add(cd0);
-			ColumnDefinition cd1 = new ColumnDefinition();
+			ColumnDefinition labelColumn = new ColumnDefinition();
+			labelColumn.Width = GridLength.Auto;
+			grid.ColumnDefinitions.Add(labelColumn);
+			ColumnDefinition editorColumn = new ColumnDefinition();
 			// The only star column, so it takes all width the auto-sized label column leaves; the
 			// factor 20 matters only next to other star columns.
-			cd1.Width = new GridLength(20, GridUnitType.Star);
-			grid.ColumnDefinitions.Add(cd1);
+			editorColumn.Width = new GridLength(20, GridUnitType.Star);
+			grid.ColumnDefinitions.Add(editorColumn);
 			return grid;
 		}
 
@@ -49,8 +49,8 @@ namespace Selbedor
 		protected void AddEditorRow(Grid grid, Editor editor)
 		{
 			// Create a new row in the grid
-			RowDefinition sp = new RowDefinition();
-			grid.RowDefinitions.Add(sp);
+			RowDefinition row = new RowDefinition();
+			grid.RowDefinitions.Add(row);
 
 			// Add label and editor
 			Label label = new Label();
